@@ -421,7 +421,7 @@ namespace IPHornV2Updater
 			case "rebooting":
 				return new TotalProgress?(TotalProgress.phase2_step1_WaitingForReboot);
 			case "data.zip":
-				return new TotalProgress?((direction == Direction.Upload) ? TotalProgress.phase1_step5_SavingSettingFile : TotalProgress.phase3_step1_DownloadingSettingFile);
+				return new TotalProgress?((direction == Direction.Write) ? TotalProgress.phase1_step5_SavingSettingFile : TotalProgress.phase3_step1_DownloadingSettingFile);
 			case "download2":
 				return new TotalProgress?(TotalProgress.phase3_step2_download2);
 			case "IP-A1_SERIES.bin":

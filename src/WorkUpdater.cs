@@ -129,8 +129,8 @@ namespace IPHornV2Updater
                 sw.Write($"SETTING={setting}\n");
             }
             // "u" adds both config files to the embedded tar. Running from workdir keeps the
-            // member paths relative.
-            string arguments = $"uf \"{path_to_tarFile}\" {svnScript} {svnShell}";
+            // member paths relative. The names are quoted so that their backslash arrives whole.
+            string arguments = $"uf \"{path_to_tarFile}\" \"{svnScript}\" \"{svnShell}\"";
             workingDirectory = workdir;
             // CallCommand waits for tar, so xz only compresses the finished archive.
             CallCommand(@"tar.exe", arguments, workingDirectory);
