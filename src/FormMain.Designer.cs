@@ -29,6 +29,8 @@ namespace IPHornV2Updater
             this.labelStep = new System.Windows.Forms.Label();
             this.progressBarTotal = new System.Windows.Forms.ProgressBar();
             this.progressBarStep = new System.Windows.Forms.ProgressBar();
+            this.contextMenuStrip = new System.Windows.Forms.ContextMenuStrip();
+            this.menuItemShowVersionInfomation = new System.Windows.Forms.ToolStripMenuItem();
             this.SuspendLayout();
             //
             // labelIPAddress
@@ -127,8 +129,20 @@ namespace IPHornV2Updater
             this.progressBarStep.Name = "progressBarStep";
             this.progressBarStep.Size = new System.Drawing.Size(396, 20);
             //
+            // contextMenuStrip
+            //
+            this.contextMenuStrip.Items.Add(this.menuItemShowVersionInfomation);
+            this.contextMenuStrip.Name = "contextMenuStrip";
+            //
+            // menuItemShowVersionInfomation
+            //
+            this.menuItemShowVersionInfomation.Name = "menuItemShowVersionInfomation";
+            this.menuItemShowVersionInfomation.Text = Properties.Resources.StringMenuItemShowVersionInfomation;
+            this.menuItemShowVersionInfomation.Click += new System.EventHandler(this.menuItemShowVersionInfomation_Click);
+            //
             // FormMain
             //
+            this.ContextMenuStrip = this.contextMenuStrip;
             this.ClientSize = new System.Drawing.Size(420, 286);
             this.Controls.Add(this.labelIPAddress);
             this.Controls.Add(this.textBoxIPAddress);
@@ -165,5 +179,7 @@ namespace IPHornV2Updater
         private System.Windows.Forms.Label labelStep;
         private System.Windows.Forms.ProgressBar progressBarTotal;
         private System.Windows.Forms.ProgressBar progressBarStep;
+        private System.Windows.Forms.ContextMenuStrip contextMenuStrip;
+        private System.Windows.Forms.ToolStripMenuItem menuItemShowVersionInfomation;
     }
 }

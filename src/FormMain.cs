@@ -62,6 +62,14 @@ namespace IPHornV2Updater
             return MessageBox.Show(this, text, Resources.StringMessageBoxTitle, buttons);
         }
 
+        void menuItemShowVersionInfomation_Click(object sender, EventArgs e)
+        {
+            using (var form = new FormVersion())
+            {
+                form.ShowDialog(this);
+            }
+        }
+
         void checkBoxMigration_CheckedChanged(object sender, EventArgs e)
         {
             if (!checkBoxMigration.Checked && ShowMessage(Resources.StringConfirmMessageUncheckMigration, MessageBoxButtons.YesNo) != DialogResult.Yes)
