@@ -12,7 +12,7 @@ namespace IPHornV2Updater
         /// system's language.
         /// </summary>
         [STAThread]
-        static void Main(string[] args)
+        internal static void Main(string[] args)
         {
             SetLanguage(args.Length > 0 ? args[0] : LanguageParam.Default);
             Application.EnableVisualStyles();

@@ -89,15 +89,18 @@ namespace DeviceStandIn
             Log($"HTTP API on {settings.Address}:{settings.Port}, firmware {settings.Version}, model {settings.Model}");
             new Thread(() =>
             {
-                try
+                while (true)
                 {
-                    while (true)
+                    HttpListenerContext context;
+                    try
                     {
-                        Handle(listener.GetContext());
+                        context = listener.GetContext();
                     }
-                }
-                catch (Exception) when (!listener.IsListening)
-                {
+                    catch (Exception)
+                    {
+                        return; // closed
+                    }
+                    Handle(context);
                 }
             }) { IsBackground = true }.Start();
         }

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace DeviceStandIn
 {
-    class TftpClient
+    public class TftpClient
     {
         const ushort RRQ = 1, WRQ = 2, DATA = 3, ACK = 4, ERROR = 5;
         const int BlockSize = 512, TimeoutMsec = 1000, Retries = 5;
