@@ -52,6 +52,20 @@ namespace IPHornV2Updater.Tests
             }
         }
 
+        /// <summary>Runs the function on the UI thread, between two starts.</summary>
+        public static T OnUiThread<T>(Func<T> function)
+        {
+            T result = default(T);
+            var done = new ManualResetEvent(false);
+            starts.Add(() =>
+            {
+                result = function();
+                done.Set();
+            });
+            done.WaitOne();
+            return result;
+        }
+
         public bool Ended => ended.WaitOne(10000);
 
         static Form[] Forms()

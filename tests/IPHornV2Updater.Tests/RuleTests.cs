@@ -52,7 +52,7 @@ namespace IPHornV2Updater.Tests
         public void TftpServerRefusesOutsideAnUpdateAndForeignRequests()
         {
             string dir = WorkDir.GetWorkdir();
-            var server = new TftpServerHander(dir, new CallbackTftpServer(new FormMain()));
+            var server = new TftpServerHander(dir, new CallbackTftpServer(App.OnUiThread(() => new FormMain())));
             server.Start();
             try
             {
