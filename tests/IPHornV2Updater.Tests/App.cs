@@ -68,7 +68,7 @@ namespace IPHornV2Updater.Tests
 
         public bool Ended => ended.WaitOne(10000);
 
-        static Form[] Forms()
+        internal static Form[] Forms()
         {
             try
             {
@@ -127,11 +127,16 @@ namespace IPHornV2Updater.Tests
 
         public void Dispose()
         {
-            if (Form != null && !Form.IsDisposed)
+            // A Close that arrives while a message box's modal loop is still ending is lost under
+            // Mono, so it is sent again until the program ends.
+            for (int i = 0; Form != null && i < 10 && !ended.WaitOne(i == 0 ? 0 : 1000); i++)
             {
-                Post(Form.Close);
-                Assert.True(Ended);
+                if (!Form.IsDisposed)
+                {
+                    Post(Form.Close);
+                }
             }
+            Assert.True(Form == null || Ended);
         }
     }
 }

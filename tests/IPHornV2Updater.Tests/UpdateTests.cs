@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -81,33 +82,24 @@ namespace IPHornV2Updater.Tests
             }
         }
 
-        public static TheoryData<string, string, string, string, int> Refusals = new TheoryData<string, string, string, string, int>
+        public static TheoryData<string, string, string, string, string, int> Refusals = new TheoryData<string, string, string, string, string, int>
         {
-            { "127.0.0.1", "wrong", null, nameof(Resources.StringErrorMessageFailAuthentication), HttpPort },
-            { "127.0.0.2", "admin", null, nameof(Resources.StringErrorMessageTargetDeviceNotExist), HttpPort },
-            { "", "admin", null, nameof(Resources.StringErrorMessageTargetDeviceNotExist), HttpPort },
-            { "127.0.0.1", "admin", "v2.0.0", nameof(Resources.StringErrorMessageUnsupportedVersion), HttpPort },
-            { "127.0.0.1", "admin", "Q100", nameof(Resources.StringErrorMessageUnsupportedModel), HttpPort },
-            { "127.0.0.1", "admin", null, nameof(Resources.StringErrorMessageDeviceNotReady), 1 },
+            { "127.0.0.1", "wrong", "v1.0.0", "M100", nameof(Resources.StringErrorMessageFailAuthentication), HttpPort },
+            { "127.0.0.2", "admin", "v1.0.0", "M100", nameof(Resources.StringErrorMessageTargetDeviceNotExist), HttpPort },
+            { "", "admin", "v1.0.0", "M100", nameof(Resources.StringErrorMessageTargetDeviceNotExist), HttpPort },
+            { "127.0.0.1", "admin", "v2.0.0", "M100", nameof(Resources.StringErrorMessageUnsupportedVersion), HttpPort },
+            { "127.0.0.1", "admin", "v1.0.0", "Q100", nameof(Resources.StringErrorMessageUnsupportedModel), HttpPort },
+            { "127.0.0.1", "admin", "v1.0.0", "M100", nameof(Resources.StringErrorMessageDeviceNotReady), 1 },
         };
 
         [Theory]
         [MemberData(nameof(Refusals))]
-        public void RefusalShowsItsMessageAndGivesTheControlsBack(string address, string password, string deviceValue, string message, int devicePort)
+        public void RefusalShowsItsMessageAndGivesTheControlsBack(string address, string password, string version, string model, string message, int port)
         {
-            var settings = new Settings();
-            if (deviceValue != null && deviceValue.StartsWith("v"))
-            {
-                settings.Version = deviceValue;
-            }
-            else if (deviceValue != null)
-            {
-                settings.Model = deviceValue;
-            }
-            StartDevice(settings);
+            StartDevice(new Settings { Version = version, Model = model });
             using (var app = new App(LanguageParam.English))
             {
-                Assert.Equal(Resources.ResourceManager.GetString(message), Update(app, address, password, port: devicePort));
+                Assert.Equal(Resources.ResourceManager.GetString(message), Update(app, address, password, port: port));
                 Assert.Equal(Resources.StringProgressBarMessage_phase4_step2_ABORT, app.Call(() => app.Control<Label>("labelStep").Text));
                 Assert.True(app.Call(() => app.Control<Button>("buttonUpdate").Enabled));
                 Assert.False(TftpServerHander.IsUpdating());
@@ -147,7 +139,7 @@ namespace IPHornV2Updater.Tests
             using (var app = new App(LanguageParam.English))
             {
                 app.Post(() => app.Form.ContextMenuStrip.Items[0].PerformClick());
-                FormVersion dialog = App.WaitFor(FindVersion);
+                FormVersion dialog = App.WaitFor(() => App.Forms().OfType<FormVersion>().FirstOrDefault(f => f.Visible));
                 Assert.Equal(LogPrefix.AppName, dialog.Invoke((Func<string>)(() => dialog.Controls.Find("labelName", false)[0].Text)));
                 dialog.Invoke((Action)(() => ((Button)dialog.AcceptButton).PerformClick()));
                 App.WaitFor(() => dialog.Visible ? null : dialog);
@@ -155,16 +147,5 @@ namespace IPHornV2Updater.Tests
             }
         }
 
-        static FormVersion FindVersion()
-        {
-            foreach (Form form in Application.OpenForms)
-            {
-                if (form is FormVersion version && version.Visible)
-                {
-                    return version;
-                }
-            }
-            return null;
-        }
     }
 }
