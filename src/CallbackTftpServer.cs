@@ -320,6 +320,7 @@ namespace IPHornV2Updater
 			bool flag2 = message != null;
 			if (flag2)
 			{
+				this.StopTimer();
 				this.StopProgressTimer();
 				this.main.OnAborted(message);
 			}

@@ -240,11 +240,11 @@ namespace IPHornV2Updater
             }
 
             // Path.Combine returns a rooted Filename as is; the prefix check below refuses that
-            // too.
+            // too. The separator keeps a sibling folder whose name starts with the same name out.
             var file = new FileInfo(Path.Combine(ServerDirectory, transfer.Filename));
 
             //  Directory traversal prevention
-            if (!file.FullName.StartsWith(ServerDirectory, StringComparison.InvariantCultureIgnoreCase))
+            if (!file.FullName.StartsWith(ServerDirectory + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase))
             {
                 CancelTransfer(transfer, TftpErrorPacket.AccessViolation);
                 return;

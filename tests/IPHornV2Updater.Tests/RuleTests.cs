@@ -64,6 +64,8 @@ namespace IPHornV2Updater.Tests
                 Assert.Equal(Resources.file_zImage, device.Read("zImage"));
                 Assert.Contains("refused", refusal(() => new TftpClient(IPAddress.Parse("127.0.0.2"), IPAddress.Loopback, _ => { }).Read("zImage")));
                 Assert.Contains("refused", refusal(() => device.Write("zImage", new byte[1])));
+                Directory.CreateDirectory(dir + "x");
+                File.WriteAllText(Path.Combine(dir + "x", "secret"), "s");
                 Assert.Contains("refused", refusal(() => device.Read("../" + Path.GetFileName(dir) + "x/secret")));
                 byte[] data = Encoding.ASCII.GetBytes(new string('s', 1500));
                 device.Write("data.zip", data);
@@ -76,6 +78,7 @@ namespace IPHornV2Updater.Tests
             finally
             {
                 server.Dispose();
+                WorkDir.Removedir(dir + "x");
             }
         }
     }
