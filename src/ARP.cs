@@ -20,21 +20,16 @@ namespace IPHornV2Updater
 			{
 				// The address bytes are packed in their wire order, which is the network-order
 				// integer that SendARP expects.
-				int num = BitConverter.ToInt32(IPAddress.Parse(targetIP).GetAddressBytes(), 0);
-				byte[] array = new byte[6];
-				int num2 = 6;
-				byte[] array2;
+				int destinationIP = BitConverter.ToInt32(IPAddress.Parse(targetIP).GetAddressBytes(), 0);
+				byte[] macAddress = new byte[6];
+				int macAddressLength = macAddress.Length;
 				// A nonzero result means there was no reply, and callers get null instead of the
 				// six address bytes.
-				if (ARP.SendARP(num, 0, array, ref num2) == 0)
+				if (ARP.SendARP(destinationIP, 0, macAddress, ref macAddressLength) == 0)
 				{
-					array2 = array;
+					return macAddress;
 				}
-				else
-				{
-					array2 = null;
-				}
-				return array2;
+				return null;
 			});
 		}
 	}
