@@ -75,48 +75,48 @@ namespace IPHornV2Updater
 		/// </summary>
 		private void StartTimer(TotalProgress totalProgress, Trigger trigger)
 		{
-			int num = 12;
+			int seconds = 12;
 			switch (totalProgress)
 			{
 			case TotalProgress.phase0_step1_CheckingDeviceARP:
-				num = 3;
+				seconds = MaxTimeInSec.TimeoutARP;
 				break;
 			case TotalProgress.phase1_step1_CheckingFirmwareVersion:
 			case TotalProgress.phase1_step2_PreparingUpdate:
 			case TotalProgress.phase1_step4_StartingUpdate:
-				num = 15;
+				seconds = MaxTimeInSec.TimeoutRemoteAPI;
 				break;
 			case TotalProgress.phase1_step3_CheckingModelInformation:
-				num = 90;
+				seconds = MaxTimeInSec.TimeoutCheckingModelInformation;
 				break;
 			case TotalProgress.phase1_step5_SavingSettingFile:
 			case TotalProgress.phase3_step1_DownloadingSettingFile:
 				// A transfer may take up to 900 s. Once it ends, the device has 30 s to ask for
 				// the next file.
-				num = ((trigger == Trigger.Start) ? 900 : 30);
+				seconds = trigger == Trigger.Start ? MaxTimeInSec.TimeoutSettingFile : MaxTimeInSec.TimeoutNormal;
 				break;
 			case TotalProgress.phase3_step2_DownloadingFWUpdater:
-				num = ((trigger == Trigger.Start) ? 900 : 30);
+				seconds = trigger == Trigger.Start ? MaxTimeInSec.TimeoutFWUpdater : MaxTimeInSec.TimeoutNormal;
 				break;
 			case TotalProgress.phase3_step3_ExtractingFiles_start:
 				// The extract_start transfer itself gets 30 s. After it finishes, the extraction
 				// gets 120 s.
-				num = ((trigger == Trigger.Start) ? 30 : 120);
+				seconds = trigger == Trigger.Start ? MaxTimeInSec.TimeoutNormal : MaxTimeInSec.TimeoutExtractFiles;
 				break;
 			case TotalProgress.phase3_step4_ConvertFiles_start:
-				num = ((trigger == Trigger.Start) ? 30 : 30);
+				seconds = trigger == Trigger.Start ? MaxTimeInSec.TimeoutNormal : MaxTimeInSec.TimeoutConvertFiles;
 				break;
 			case TotalProgress.phase4_step1_DONT_TURN_OFF_THE_DEVICE:
 				// After the write marker finishes, the device gets 300 s before the update is
 				// called timed out.
-				num = ((trigger == Trigger.Start) ? 30 : 300);
+				seconds = trigger == Trigger.Start ? MaxTimeInSec.TimeoutNormal : MaxTimeInSec.TimeoutWrite;
 				break;
 			default:
-				num = 30;
+				seconds = MaxTimeInSec.TimeoutNormal;
 				break;
 			}
 			// Converts seconds to milliseconds, for example 900 becomes 900000.
-			double interval = (double)num * 1000.0;
+			double interval = seconds * MaxTimeInSec.OneSecondInMsec;
 			// The old timer is disabled and replaced, so only the most recent step's countdown can
 			// fire.
 			this.timerTimeout.Enabled = false;
@@ -168,7 +168,7 @@ namespace IPHornV2Updater
 				case TotalProgress.phase2_step2_Booting_1:
 				case TotalProgress.phase2_step3_Booting_2:
 				case TotalProgress.phase2_step4_Booting_3:
-					this.maxProgressSteps = 30;
+					this.maxProgressSteps = MaxTimeInSec.TimeoutNormal;
 					break;
 				case TotalProgress.phase3_step1_download1:
 					// download1 stops the ticker without starting a new one.
@@ -184,13 +184,13 @@ namespace IPHornV2Updater
 					// These steps leave any running ticker untouched.
 					return;
 				case TotalProgress.phase3_step3_ExtractingFiles_start:
-					this.maxProgressSteps = 120;
+					this.maxProgressSteps = MaxTimeInSec.TimeoutExtractFiles;
 					break;
 				case TotalProgress.phase3_step4_ConvertFiles_start:
-					this.maxProgressSteps = 30;
+					this.maxProgressSteps = MaxTimeInSec.TimeoutConvertFiles;
 					break;
 				case TotalProgress.phase4_step1_DONT_TURN_OFF_THE_DEVICE:
-					this.maxProgressSteps = 300;
+					this.maxProgressSteps = MaxTimeInSec.TimeoutWrite;
 					break;
 				default:
 					return;
@@ -203,22 +203,19 @@ namespace IPHornV2Updater
 			}
 			else if (trigger == Trigger.Start)
 			{
-				TotalProgress totalProgress2 = totalProgress;
-				// The unsigned subtraction matches DownloadingFWUpdater and the two members
-				// declared after it. Smaller values wrap to large numbers and fail the test.
+				// The range holds DownloadingFWUpdater and both extract steps declared after it.
 				// Reordering TotalProgress changes which steps stop the ticker.
-				if ((uint)(totalProgress2 - TotalProgress.phase3_step2_DownloadingFWUpdater) <= 2u)
+				if (totalProgress >= TotalProgress.phase3_step2_DownloadingFWUpdater && totalProgress <= TotalProgress.phase3_step3_ExtractingFiles_end)
 				{
 					this.timerProgress.Enabled = false;
 					this.currentProgressSteps = 0;
 				}
 				return;
 			}
-			double interval = 1000.0;
 			this.timerProgress = new System.Timers.Timer();
 			this.timerProgress.Enabled = false;
 			this.timerProgress.AutoReset = true;
-			this.timerProgress.Interval = interval;
+			this.timerProgress.Interval = MaxTimeInSec.OneSecondInMsec;
 			this.timerProgress.Elapsed += delegate(object s, ElapsedEventArgs ev)
 			{
 				this.progressTimerHandler(totalProgress);
@@ -234,8 +231,7 @@ namespace IPHornV2Updater
 			TotalProgress? totalProress = this.GetTotalProress(transfer.Filename, direction, Trigger.Start);
 			// Called for every transfer, including file names that map to no step.
 			this.main.OnStart();
-			bool flag = totalProress != null;
-			if (flag)
+			if (totalProress != null)
 			{
 				this.SetTotalProgress(totalProress, Trigger.Start);
 			}
@@ -244,22 +240,19 @@ namespace IPHornV2Updater
 		public void OnProgress(ITftpTransfer transfer, TftpTransferProgress progress)
 		{
 			TotalProgress? totalProress = this.GetTotalProress(transfer.Filename, this.directionState, Trigger.Progress);
-			bool flag = totalProress != null;
-			if (flag)
+			if (totalProress != null)
 			{
-				long num = progress.TotalBytes;
+				long totalBytes = progress.TotalBytes;
 				// For the data.zip upload, the total is fixed rather than taken from the transfer.
 				// With that total, 42991616 transferred bytes reports as half.
-				bool flag2 = totalProress.Value == TotalProgress.phase1_step5_SavingSettingFile;
-				if (flag2)
+				if (totalProress.Value == TotalProgress.phase1_step5_SavingSettingFile)
 				{
-					num = 85983232L;
+					totalBytes = FileSize.MaxConfigSize;
 				}
 				// Nothing is reported while the total is zero or negative.
-				bool flag3 = num > 0L;
-				if (flag3)
+				if (totalBytes > 0L)
 				{
-					this.main.OnProgress(totalProress, progress.TransferredBytes, num);
+					this.main.OnProgress(totalProress, progress.TransferredBytes, totalBytes);
 				}
 			}
 		}
@@ -268,8 +261,7 @@ namespace IPHornV2Updater
 		{
 			TotalProgress? totalProress = this.GetTotalProress(transfer.Filename, this.directionState, Trigger.Finish);
 			string message = null;
-			bool flag = totalProress != null;
-			if (flag)
+			if (totalProress != null)
 			{
 				// Errors during phase 1 and on done or abort leave message null, so the update is
 				// not aborted here.
@@ -317,8 +309,7 @@ namespace IPHornV2Updater
 			}
 			// Every failed transfer is cancelled, whether or not its name maps to a step.
 			transfer.Cancel(TftpErrorPacket.AccessViolation);
-			bool flag2 = message != null;
-			if (flag2)
+			if (message != null)
 			{
 				this.StopTimer();
 				this.StopProgressTimer();
@@ -329,8 +320,7 @@ namespace IPHornV2Updater
 		public void OnFinished(ITftpTransfer transfer)
 		{
 			TotalProgress? totalProress = this.GetTotalProress(transfer.Filename, this.directionState, Trigger.Finish);
-			bool flag = totalProress != null;
-			if (flag)
+			if (totalProress != null)
 			{
 				this.SetTotalProgress(totalProress, Trigger.Finish);
 			}
@@ -341,8 +331,7 @@ namespace IPHornV2Updater
 		/// </summary>
 		internal void SetTotalProgress(TotalProgress? totalProgress, Trigger trigger)
 		{
-			bool flag = totalProgress != null;
-			if (flag)
+			if (totalProgress != null)
 			{
 				TotalProgress value = totalProgress.Value;
 				// The timeout is armed before the step-specific handling. For done and abort on
@@ -407,40 +396,40 @@ namespace IPHornV2Updater
 			switch (filename)
 			{
 			case "model_info.csv":
-				return new TotalProgress?(TotalProgress.phase1_step3_CheckingModelInformation);
+				return TotalProgress.phase1_step3_CheckingModelInformation;
 			case "zImage":
-				return new TotalProgress?(TotalProgress.phase2_step2_Booting_1);
+				return TotalProgress.phase2_step2_Booting_1;
 			case "imx6ull-var-dart-ipa1sc15-nand-sd-card.dtb":
-				return new TotalProgress?(TotalProgress.phase2_step3_Booting_2);
+				return TotalProgress.phase2_step3_Booting_2;
 			// Both device-tree names count as the same boot stage.
 			case "imx6ull-var-dart-6ulcustomboard-nand-sd-card.dtb":
-				return new TotalProgress?(TotalProgress.phase2_step3_Booting_2);
+				return TotalProgress.phase2_step3_Booting_2;
 			case "meldaria-nwpa-initramfs-image-imx6ul-var-dart.cpio.gz":
-				return new TotalProgress?(TotalProgress.phase2_step4_Booting_3);
+				return TotalProgress.phase2_step4_Booting_3;
 			case "download1":
-				return new TotalProgress?(TotalProgress.phase3_step1_download1);
+				return TotalProgress.phase3_step1_download1;
 			case "rebooting":
-				return new TotalProgress?(TotalProgress.phase2_step1_WaitingForReboot);
+				return TotalProgress.phase2_step1_WaitingForReboot;
 			case "data.zip":
-				return new TotalProgress?((direction == Direction.Write) ? TotalProgress.phase1_step5_SavingSettingFile : TotalProgress.phase3_step1_DownloadingSettingFile);
+				return direction == Direction.Write ? TotalProgress.phase1_step5_SavingSettingFile : TotalProgress.phase3_step1_DownloadingSettingFile;
 			case "download2":
-				return new TotalProgress?(TotalProgress.phase3_step2_download2);
+				return TotalProgress.phase3_step2_download2;
 			case "IP-A1_SERIES.bin":
-				return new TotalProgress?(TotalProgress.phase3_step2_DownloadingFWUpdater);
+				return TotalProgress.phase3_step2_DownloadingFWUpdater;
 			case "extract_start":
-				return new TotalProgress?(TotalProgress.phase3_step3_ExtractingFiles_start);
+				return TotalProgress.phase3_step3_ExtractingFiles_start;
 			case "extract_end":
-				return new TotalProgress?(TotalProgress.phase3_step3_ExtractingFiles_end);
+				return TotalProgress.phase3_step3_ExtractingFiles_end;
 			case "convert_start":
-				return new TotalProgress?(TotalProgress.phase3_step4_ConvertFiles_start);
+				return TotalProgress.phase3_step4_ConvertFiles_start;
 			case "convert_end":
-				return new TotalProgress?(TotalProgress.phase3_step4_ConvertFiles_end);
+				return TotalProgress.phase3_step4_ConvertFiles_end;
 			case "write":
-				return new TotalProgress?(TotalProgress.phase4_step1_DONT_TURN_OFF_THE_DEVICE);
+				return TotalProgress.phase4_step1_DONT_TURN_OFF_THE_DEVICE;
 			case "done":
-				return new TotalProgress?(TotalProgress.phase4_step2_COMPLETE);
+				return TotalProgress.phase4_step2_COMPLETE;
 			case "abort":
-				return new TotalProgress?(TotalProgress.phase4_step2_ABORT);
+				return TotalProgress.phase4_step2_ABORT;
 			default:
 				return null;
 			}

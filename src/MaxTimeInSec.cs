@@ -1,8 +1,7 @@
 namespace IPHornV2Updater
 {
 	/// <summary>
-	/// Step timeouts in seconds. StartTimer repeats these as literals, so the two must be kept
-	/// equal.
+	/// Step timeouts in seconds.
 	/// </summary>
 	internal class MaxTimeInSec
 	{

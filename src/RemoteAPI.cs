@@ -111,7 +111,7 @@ namespace IPHornV2Updater
         /// <summary>
         /// Caps each whole curl call at 15 seconds.
         /// </summary>
-        static readonly string optTimeout = string.Format("--max-time {0}", 15 );
+        static readonly string optTimeout = string.Format("--max-time {0}", MaxTimeInSec.TimeoutRemoteAPI );
 
         /// <summary>
         /// Follows Windows command-line quoting. Backslashes before a quote are doubled and the
