@@ -210,32 +210,32 @@ namespace IPHornV2Updater
             if (transfer.Filename == "imx6ull-var-dart-6ulcustomboard-nand-sd-card.dtb")
             {
                 OutputTransferStatus(transfer, "Accepting request from " + client?.ToString());
-                var updaterStream = new MemoryStream(bytes_file_imx6ull_var_dart_6ulcustomboard_nand_sd_card);
-                StartTransfer(transfer, updaterStream, Direction.Read);
+                var imageStream = new MemoryStream(bytes_file_imx6ull_var_dart_6ulcustomboard_nand_sd_card);
+                StartTransfer(transfer, imageStream, Direction.Read);
                 return;
             }
 
             if (transfer.Filename == "imx6ull-var-dart-ipa1sc15-nand-sd-card.dtb")
             {
                 OutputTransferStatus(transfer, "Accepting request from " + client?.ToString());
-                var updaterStream = new MemoryStream(bytes_file_imx6ull_var_dart_ipa1sc15_nand_sd_card);
-                StartTransfer(transfer, updaterStream, Direction.Read);
+                var imageStream = new MemoryStream(bytes_file_imx6ull_var_dart_ipa1sc15_nand_sd_card);
+                StartTransfer(transfer, imageStream, Direction.Read);
                 return;
             }
 
             if (transfer.Filename == "meldaria-nwpa-initramfs-image-imx6ul-var-dart.cpio.gz")
             {
                 OutputTransferStatus(transfer, "Accepting request from " + client?.ToString());
-                var updaterStream = new MemoryStream(bytes_file_meldaria_nwpa_initramfs_image_imx6ul_var_dart_cpio);
-                StartTransfer(transfer, updaterStream, Direction.Read);
+                var imageStream = new MemoryStream(bytes_file_meldaria_nwpa_initramfs_image_imx6ul_var_dart_cpio);
+                StartTransfer(transfer, imageStream, Direction.Read);
                 return;
             }
 
             if (transfer.Filename == "zImage")
             {
                 OutputTransferStatus(transfer, "Accepting request from " + client?.ToString());
-                var updaterStream = new MemoryStream(bytes_file_zImage);
-                StartTransfer(transfer, updaterStream, Direction.Read);
+                var imageStream = new MemoryStream(bytes_file_zImage);
+                StartTransfer(transfer, imageStream, Direction.Read);
                 return;
             }
 

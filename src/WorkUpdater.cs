@@ -74,7 +74,7 @@ namespace IPHornV2Updater
 
         void CreateTemp4gpaInstallerTar( string tarFilePath )
         {
-              // FileMode.Create truncates any existing file with this name.
+            // FileMode.Create truncates any existing file with this name.
               using (FileStream fs = new FileStream(tarFilePath, FileMode.Create))
             using (BinaryWriter bw = new BinaryWriter(fs))
             {
@@ -95,8 +95,8 @@ namespace IPHornV2Updater
         {
             // Relative to workdir, these paths both name the files written below and become the
             // member names inside the tar.
-            const string svnScript = "4gpa_installer\\script_fw_config.script";
-            const string svnShell = "4gpa_installer\\4gpa_config.sh";
+            const string relativeScriptPath = "4gpa_installer\\script_fw_config.script";
+            const string relativeShellPath = "4gpa_installer\\4gpa_config.sh";
 
             // A new random subfolder per call, so repeated packages do not collide.
             string workdir = CreateWorkdir();
@@ -105,8 +105,8 @@ namespace IPHornV2Updater
             // Also creates the missing parent folders, so workdir and topWorkdir exist after this
             // line.
             Directory.CreateDirectory(package);
-            string path_to_script = Path.Combine(workdir, svnScript);
-            string path_to_shell = Path.Combine(workdir, svnShell);
+            string path_to_script = Path.Combine(workdir, relativeScriptPath);
+            string path_to_shell = Path.Combine(workdir, relativeShellPath);
             string path_to_tarFile = Path.Combine(workdir, @"4gpa_installer.tar");
             string workingDirectory;
             CreateTemp4gpaInstallerTar( path_to_tarFile );
@@ -130,7 +130,7 @@ namespace IPHornV2Updater
             }
             // "u" adds both config files to the embedded tar. Running from workdir keeps the
             // member paths relative. The names are quoted so that their backslash arrives whole.
-            string arguments = $"uf \"{path_to_tarFile}\" \"{svnScript}\" \"{svnShell}\"";
+            string arguments = $"uf \"{path_to_tarFile}\" \"{relativeScriptPath}\" \"{relativeShellPath}\"";
             workingDirectory = workdir;
             // CallCommand waits for tar, so xz only compresses the finished archive.
             CallCommand(@"tar.exe", arguments, workingDirectory);
