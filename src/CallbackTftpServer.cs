@@ -24,49 +24,49 @@ namespace IPHornV2Updater
 		/// </summary>
 		private void timeoutHandler(TotalProgress totalProgress)
 		{
-			string text = null;
+			string message = null;
 			switch (totalProgress)
 			{
 			case TotalProgress.phase1_step1_CheckingFirmwareVersion:
 			case TotalProgress.phase1_step2_PreparingUpdate:
 			case TotalProgress.phase1_step3_CheckingModelInformation:
 			case TotalProgress.phase1_step4_StartingUpdate:
-				text = Resources.StringErrorMessageTimeoutOnStartUpdate;
+				message = Resources.StringErrorMessageTimeoutOnStartUpdate;
 				break;
 			case TotalProgress.phase1_step5_SavingSettingFile:
-				text = Resources.StringErrorMessageTimeoutOnUploading;
+				message = Resources.StringErrorMessageTimeoutOnUploading;
 				break;
 			case TotalProgress.phase2_step1_WaitingForReboot:
 			case TotalProgress.phase2_step2_Booting_1:
 			case TotalProgress.phase2_step3_Booting_2:
 			case TotalProgress.phase2_step4_Booting_3:
-				text = Resources.StringErrorMessageTimeoutOnBoot;
+				message = Resources.StringErrorMessageTimeoutOnBoot;
 				break;
 			case TotalProgress.phase3_step1_DownloadingSettingFile:
 			case TotalProgress.phase3_step1_download1:
-				text = Resources.StringErrorMessageTimeoutOnDownload1;
+				message = Resources.StringErrorMessageTimeoutOnDownload1;
 				break;
 			case TotalProgress.phase3_step2_DownloadingFWUpdater:
 			case TotalProgress.phase3_step2_download2:
-				text = Resources.StringErrorMessageTimeoutOnDownload2;
+				message = Resources.StringErrorMessageTimeoutOnDownload2;
 				break;
 			case TotalProgress.phase3_step3_ExtractingFiles_start:
 			case TotalProgress.phase3_step3_ExtractingFiles_end:
-				text = Resources.StringErrorMessageTimeoutOnExtracting;
+				message = Resources.StringErrorMessageTimeoutOnExtracting;
 				break;
 			case TotalProgress.phase3_step4_ConvertFiles_start:
 			case TotalProgress.phase3_step4_ConvertFiles_end:
-				text = Resources.StringErrorMessageTimeoutOnConverting;
+				message = Resources.StringErrorMessageTimeoutOnConverting;
 				break;
 			case TotalProgress.phase4_step1_DONT_TURN_OFF_THE_DEVICE:
-				text = Resources.StringErrorMessageTimeoutOnWrite;
+				message = Resources.StringErrorMessageTimeoutOnWrite;
 				break;
 			default:
-				text = Resources.StringErrorMessageTimeoutUnexpected;
+				message = Resources.StringErrorMessageTimeoutUnexpected;
 				break;
 			}
 			this.StopProgressTimer();
-			this.main.OnAborted(text);
+			this.main.OnAborted(message);
 		}
 
 		/// <summary>
